@@ -14,7 +14,7 @@ namespace PdbRestorer.Tests
         static readonly MethodInfo Main = typeof(Program).Assembly.EntryPoint;
         static readonly string Assembly = Main.Module.FullyQualifiedName;
 
-        // The usage ends in Console.ReadKey, which throws where input is redirected, as the test command does.
+        // The usage ends in Console.ReadKey, which throws where input is redirected.
         static string Run(params string[] args)
         {
             var output = new StringWriter();

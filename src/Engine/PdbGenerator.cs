@@ -51,7 +51,7 @@ namespace PdbRestorer.Engine
                 tree.AcceptVisitor(new CSharpOutputVisitor(TokenWriter.WrapInWriterThatSetsLocationsInAST(new TextWriterTokenWriter(writer)), settings.CSharpFormattingOptions));
             }
             var functions = decompiler.CreateSequencePoints(tree).GroupBy(f => (MethodDefinitionHandle)(f.Key.MoveNextMethod ?? f.Key.Method).MetadataToken);
-            return functions.ToDictionary(method => method.Key, method => method.First().Value);
+            return functions.ToDictionary(g => g.Key, g => g.First().Value);
         }
 
         static Dictionary<MethodDefinitionHandle, List<SequencePoint>> WriteIL(PEFile module, string sourcePath)
@@ -67,7 +67,7 @@ namespace PdbRestorer.Engine
                 point.EndLine = point.StartLine;
                 point.EndColumn = lines[point.StartLine - 1].Length + 1;
             }
-            return body.Points.GroupBy(p => p.Method, p => p.Point).ToDictionary(group => group.Key, group => group.ToList());
+            return body.Points.GroupBy(p => p.Method, p => p.Point).ToDictionary(g => g.Key, g => g.ToList());
         }
 
         // The sequence points blob, as the Portable PDB format lays it out.
@@ -97,9 +97,13 @@ namespace PdbRestorer.Engine
             void Write(bool signed, int value)
             {
                 if (signed)
+                {
                     blob.WriteCompressedSignedInteger(value);
+                }
                 else
+                {
                     blob.WriteCompressedInteger(value);
+                }
             }
         }
     }
