@@ -26,19 +26,17 @@ namespace PdbRestorer
             foreach (string rawArg in args)
             {
                 //replace '-' with '/'
-                string arg = rawArg[0] == '/' || rawArg[0] == '-' ? '/' + rawArg.Substring(1) : rawArg;
+                string arg = rawArg.StartsWith('/') || rawArg.StartsWith('-') ? '/' + rawArg.Substring(1) : rawArg;
 
                 //does it have a colon
                 int colon = arg.IndexOf(':');
 
-                // An empty argument string throws here, because the first character is read
-                // without a length check.
                 string argName, argValue;
                 if (colon == -1)
                 {
                     //it doesn't have a colon, so no value
                     //name is after the optional '/'
-                    argName = arg[0] == '/' ? arg.Substring(1) : arg;
+                    argName = arg.StartsWith('/') ? arg.Substring(1) : arg;
                     // A flag with no colon is stored with a null value, so callers can test
                     // presence by name alone.
                     argValue = null;
